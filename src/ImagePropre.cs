@@ -587,18 +587,19 @@ namespace ZenviNo
 
                 }
                 // Each step replaces outputTemp with a new image, so every step works on the
-                // result of the one before. The enable flag is not checked here, so every listed
-                // item runs.
+                // result of the one before. Items switched off in the grid are skipped.
                 for (int j = 0; j < L_item.Count; j++)
                 {
+                    if (!L_item[j].enable)
+                        continue;
                     switch (L_item[j].type)
                     {
                         case "二值化":
                             Binary BC = (Binary)L_item[j].item;
                             HRegion hRegion = outputTemp.Threshold(BC.lowThreshold, BC.highThreshold);
                             outputTemp.GetImageSize(out int width1, out int height1);
-                            // Gives a byte image of the current size, with 255 inside the
-                            // thresholded region and 0 elsewhere. Any step that follows sees a
+                            // Gives a byte image of the current size, with 0 inside the
+                            // thresholded region and 255 elsewhere. Any step that follows sees a
                             // plain binary image.
                             outputTemp = hRegion.RegionToBin(0, 255, width1, height1);
                             break;
@@ -631,8 +632,8 @@ namespace ZenviNo
                             break;
                         case "灰度膨胀":
                             Graydilation graydilation = (Graydilation)L_item[j].item;
-                            // The HALCON rect morphology operators take width then height. This
-                            // call passes Heght first, and so do the next three.
+                            // The HALCON rect morphology operators take height then width, so
+                            // this call passes Heght first, and so do the next three.
                             this.outputTemp = outputTemp.GrayDilationRect(graydilation.Heght, graydilation.Width);
                             break;
                         case "灰度腐蚀":
