@@ -67,12 +67,12 @@ namespace ZenviNo
                 while (tool.FindItemByName(type + n) != null)
                     n++;
                 tool.L_item.Add(new ItemType { type = type, itemName = type + n, item = D_itemType[type] == null ? null : Activator.CreateInstance(D_itemType[type]) });
-                tool.LoadFrom();
+                LoadFrom();
             });
             removeButton = NewButton(panel, "删除", () =>
             {
                 tool.L_item.Remove(SelectedItem());
-                tool.LoadFrom();
+                LoadFrom();
             });
             panel.Controls.AddRange(new Control[] { dataGridView1, propertyGrid1 });
             runButton = NewButton(panel, "运行", () =>
@@ -146,6 +146,15 @@ namespace ZenviNo
             return tool == null || row < 0 ? null : tool.FindItemByName((string)dataGridView1.Rows[row].Cells[2].Value);
         }
 
+        /// <summary>
+        /// Shows the step's chain again, with the settings of the selected item.
+        /// </summary>
+        private void LoadFrom()
+        {
+            tool.LoadFrom();
+            propertyGrid1.SelectedObject = SelectedItem()?.item;
+        }
+
         internal ItemType SelectedItem()
         {
             return dataGridView1.SelectedRows.Count > 0 ? ItemAt(dataGridView1.SelectedRows[0].Index) : null;
@@ -162,7 +171,7 @@ namespace ZenviNo
             linkControls1.Text = step.Linkstring;
             Show();
             hWindow_Final1.viewWindow.displayROI(regions);
-            step.LoadFrom();
+            LoadFrom();
             step.GetImage();
         }
     }

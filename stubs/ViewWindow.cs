@@ -105,7 +105,7 @@ namespace ViewWindow
         {
             viewWindow = new ViewROI(this);
             DoubleBuffered = true;
-            BackColor = Color.Black;
+            BackColor = Color.DimGray;
         }
 
         /// <summary>Shows the first image of obj; null, an empty object or a region clears the window.</summary>
@@ -137,6 +137,8 @@ namespace ViewWindow
                         bmp.SetPixel(c, r, edge ? Color.Lime : Color.FromArgb(px(0, r, c), px(1, r, c), px(2, r, c)));
                     }
                 float scale = Math.Min((float)Width / image.W, (float)Height / image.H);
+                e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+                e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                 e.Graphics.DrawImage(bmp, 0, 0, image.W * scale, image.H * scale);
             }
         }
