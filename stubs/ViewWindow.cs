@@ -128,19 +128,22 @@ namespace ViewWindow
             var outlines = (viewWindow.shown ?? new List<ROI>()).Select(roi => roi.getRegion().I[0].D).ToList();
             int n = image.Ch.Length;
             Func<int, int, int, int> px = (k, r, c) => (int)Math.Max(0, Math.Min(255, (image.G(Math.Min(k, n - 1), r, c) - lo) * 255 / span));
+            float scale = Math.Min((float)Width / image.W, (float)Height / image.H);
             using (var bmp = new Bitmap(image.W, image.H))
             {
                 for (int r = 0; r < image.H; r++)
                     for (int c = 0; c < image.W; c++)
-                    {
-                        bool edge = outlines.Any(g => g.Has(r, c) && !(g.Has(r - 1, c) && g.Has(r + 1, c) && g.Has(r, c - 1) && g.Has(r, c + 1)));
-                        bmp.SetPixel(c, r, edge ? Color.Lime : Color.FromArgb(px(0, r, c), px(1, r, c), px(2, r, c)));
-                    }
-                float scale = Math.Min((float)Width / image.W, (float)Height / image.H);
+                        bmp.SetPixel(c, r, Color.FromArgb(px(0, r, c), px(1, r, c), px(2, r, c)));
                 e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 e.Graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                 e.Graphics.DrawImage(bmp, 0, 0, image.W * scale, image.H * scale);
             }
+            // Outline pixels are drawn at least one screen pixel wide so that they survive scaling.
+            foreach (var g in outlines)
+                for (int r = g.R0; r < g.R0 + g.H; r++)
+                    for (int c = g.C0; c < g.C0 + g.W; c++)
+                        if (g.Has(r, c) && !(g.Has(r - 1, c) && g.Has(r + 1, c) && g.Has(r, c - 1) && g.Has(r, c + 1)))
+                            e.Graphics.FillRectangle(Brushes.Lime, c * scale, r * scale, Math.Max(1, scale), Math.Max(1, scale));
         }
     }
 }
