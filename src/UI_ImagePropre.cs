@@ -43,7 +43,7 @@ namespace ZenviNo
         internal CCheckBox cCheckBox1 = new CCheckBox { Text = "裁剪到搜索区域", AutoSize = true };
         internal ComboBox typeBox = new ComboBox { Width = 140, DropDownStyle = ComboBoxStyle.DropDownList };
         internal PropertyGrid propertyGrid1 = new PropertyGrid { Width = 300, Height = 200, ToolbarVisible = false };
-        internal Button addButton, removeButton, runButton, inputButton, outputButton;
+        internal Button addButton, removeButton, runButton;
 
         public UI_ImagePropre()
         {
@@ -81,8 +81,8 @@ namespace ZenviNo
                 tool.Run();
                 tool.Runtool = false;
             });
-            inputButton = NewButton(panel, "显示输入", () => tool.Dispobjimage());
-            outputButton = NewButton(panel, "显示输出", () => tool.Dispoutimage());
+            NewButton(panel, "显示输入", () => tool.Dispobjimage());
+            NewButton(panel, "显示输出", () => tool.Dispoutimage());
             Controls.Add(hWindow_Final1);
             Controls.Add(panel);
 
