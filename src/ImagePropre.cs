@@ -161,7 +161,7 @@ namespace ZenviNo
         /// Resolves the linked output from the owning job into inputImage. The image is shown only
         /// when the editor is visible and this step belongs to the selected job, so other jobs
         /// running in the background do not take over the preview. Any failure is only logged, and
-        /// inputImage keeps its previous value.
+        /// a link that does not resolve to an image leaves inputImage null.
         /// </summary>
         public void GetImage()
         {
@@ -173,6 +173,7 @@ namespace ZenviNo
                 }
                 if (Linkstring != null)
                 {
+                    this.inputImage = null;
                     DataType dataType = UI_ImagePropre.Instance.linkControls1.DataType;
                     // The data type comes from the link control. A link that resolves to something
                     // other than an image makes the cast throw, which lands in the catch.
@@ -583,7 +584,8 @@ namespace ZenviNo
                     // works in cropped coordinates.
                     HImage inputimage = this.inputImage.ReduceDomain((HRegion)SearchRegion);
                     outputTemp = inputimage.CropDomain();
-                    UI_ImagePropre.Instance.hWindow_Final1.HobjectToHimage(outputTemp);
+                    if (Runtool)
+                        UI_ImagePropre.Instance.hWindow_Final1.HobjectToHimage(outputTemp);
 
                 }
                 // Each step replaces outputTemp with a new image, so every step works on the
@@ -753,9 +755,8 @@ namespace ZenviNo
                                     this.outputTemp = this.outputTemp.MirrorImage("row");
                                     break;
                                 case mirrortype.hvmirror:
-                                    // "diagonal" mirrors about the main diagonal, so the output
-                                    // width and height are swapped for non-square images.
-                                    this.outputTemp = this.outputTemp.MirrorImage("diagonal");
+                                    // Flips both ways; the size stays.
+                                    this.outputTemp = this.outputTemp.MirrorImage("row").MirrorImage("column");
                                     break;
                             }
                             break;

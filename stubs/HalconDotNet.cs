@@ -559,7 +559,7 @@ namespace HalconDotNet
             return Map((k, r, c) => top - A.G(k, r, c));
         }
 
-        /// <summary>"row" flips the rows (upside down), "column" the columns, "diagonal" transposes.</summary>
+        /// <summary>"row" flips the rows (upside down), "column" the columns.</summary>
         public HImage MirrorImage(string mode)
         {
             Icon a = A;
@@ -567,7 +567,6 @@ namespace HalconDotNet
             {
                 case "row": return new HImage(a.Warp(a.W, a.H, "nearest_neighbor", (r, c) => new double[] { a.H - 1 - r, c }));
                 case "column": return new HImage(a.Warp(a.W, a.H, "nearest_neighbor", (r, c) => new double[] { r, a.W - 1 - c }));
-                case "diagonal": return new HImage(a.Warp(a.H, a.W, "nearest_neighbor", (r, c) => new double[] { c, r }));
             }
             throw new HalconException("不支持的镜像方式 " + mode);
         }

@@ -112,9 +112,12 @@ public class ImagePropreTests
         Editor.linkControls1.SelectedItem = first.toolName + ".图像";
         Assert.Equal(first.toolName + ".图像", step.Linkstring);
         Assert.Same(Result(first), step.inputImage);
+        Assert.True(step.ExeModule());
         Editor.linkControls1.SelectedItem = first.toolName + ".模块运行状态";
-        Assert.Same(Result(first), step.inputImage);
+        Assert.Null(step.inputImage);
         Assert.EndsWith("获取对象失败", UI_Out.M_instance.Lines.Last(line => line != ""));
+        Assert.False(step.ExeModule());
+        Assert.EndsWith("无图像输入", UI_Out.M_instance.Lines.Last(line => line != ""));
     }
 
     [Fact]
@@ -298,9 +301,9 @@ public class ImagePropreTests
     {
         Assert.Equal(200, Px(Run(Gray, ("镜像", new Mirrorimage())), 5, 0));
         Assert.Equal(250, Px(Run(Gray, ("镜像", new Mirrorimage { mirrortype = mirrortype.vermirror })), 7, 3));
-        HImage diagonal = Run(Gray, ("镜像", new Mirrorimage { mirrortype = mirrortype.hvmirror }));
-        Assert.Equal(new[] { 10, 20 }, Size(diagonal));
-        Assert.Equal(250, Px(diagonal, 3, 2));
+        HImage both = Run(Gray, ("镜像", new Mirrorimage { mirrortype = mirrortype.hvmirror }));
+        Assert.Equal(new[] { 20, 10 }, Size(both));
+        Assert.Equal(250, Px(both, 7, 16));
         HImage rotated = Run(Gray, ("旋转", new Rotate()));
         Assert.Equal(new[] { 10, 20 }, Size(rotated));
         Assert.Equal(250, Px(rotated, 16, 2));
