@@ -71,16 +71,16 @@ namespace ZenviNo
         internal ScaleWH ScaleWh;
 
         [NonSerialized]
-        private HObject hObjectiamge = new HObject();
+        private HObject hObjectImage = new HObject();
 
         [NonSerialized]
-        private Cthread unitCell;
+        private Cthread job;
 
         internal string Linkstring = null;
 
         internal bool CheckRoi = false;
         [NonSerialized]
-        private object sender = new object();
+        private object linkedOutput = new object();
         [NonSerialized]
         private object sender1 = new object();
 
@@ -167,9 +167,9 @@ namespace ZenviNo
         {
             try
             {
-                if (unitCell == null)
+                if (job == null)
                 {
-                    unitCell = GetJoeName();
+                    job = GetJoeName();
                 }
                 if (Linkstring != null)
                 {
@@ -177,8 +177,8 @@ namespace ZenviNo
                     DataType dataType = UI_ImagePropre.Instance.linkControls1.DataType;
                     // The data type comes from the link control. A link that resolves to something
                     // other than an image makes the cast throw, which lands in the catch.
-                    this.sender = unitCell.GeOutPutParamByName(Linkstring, dataType);
-                    this.inputImage = (HImage)sender;
+                    this.linkedOutput = job.GeOutPutParamByName(Linkstring, dataType);
+                    this.inputImage = (HImage)linkedOutput;
 
                 }
                 if (inputImage != null)
@@ -187,7 +187,7 @@ namespace ZenviNo
                     {
                         // Compares job names so a preview is never drawn for a job other than the
                         // one open in the editor.
-                        if (unitCell.jobName == Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).jobName)
+                        if (job.jobName == Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).jobName)
                         {
                             UI_ImagePropre.Instance.hWindow_Final1.HobjectToHimage(inputImage);
                         }
@@ -597,8 +597,8 @@ namespace ZenviNo
                     switch (L_item[j].type)
                     {
                         case "二值化":
-                            Binary BC = (Binary)L_item[j].item;
-                            HRegion hRegion = outputTemp.Threshold(BC.lowThreshold, BC.highThreshold);
+                            Binary binary = (Binary)L_item[j].item;
+                            HRegion hRegion = outputTemp.Threshold(binary.lowThreshold, binary.highThreshold);
                             outputTemp.GetImageSize(out int width1, out int height1);
                             // Gives a byte image of the current size, with 0 inside the
                             // thresholded region and 255 elsewhere. Any step that follows sees a
@@ -606,12 +606,12 @@ namespace ZenviNo
                             outputTemp = hRegion.RegionToBin(0, 255, width1, height1);
                             break;
                         case "均值二值化":
-                            Varthreshold binarm = (Varthreshold)L_item[j].item;
+                            Varthreshold varthreshold = (Varthreshold)L_item[j].item;
                             // The standard deviation scale is fixed at 0.2. Only the mask size,
                             // the absolute threshold and light/dark come from the settings.
                             HRegion hRegion1 = outputTemp.VarThreshold(
-                              binarm.maskWidth, binarm.maskHeight, 0.2,
-                              binarm.absThreshold, binarm.lightDark
+                              varthreshold.maskWidth, varthreshold.maskHeight, 0.2,
+                              varthreshold.absThreshold, varthreshold.lightDark
                          );
                             outputTemp.GetImageSize(out int width2, out int height2);
                             this.outputTemp = hRegion1.RegionToBin(0, 255, width2, height2);
@@ -643,12 +643,12 @@ namespace ZenviNo
                             this.outputTemp = outputTemp.GrayErosionRect(grayErosion.Heght, grayErosion.Width);
                             break;
                         case "灰度开运算":
-                            GrayOpenIm graydilationheght = (GrayOpenIm)L_item[j].item;
-                            this.outputTemp = outputTemp.GrayOpeningRect(graydilationheght.Heght, graydilationheght.Width);
+                            GrayOpenIm grayOpenIm = (GrayOpenIm)L_item[j].item;
+                            this.outputTemp = outputTemp.GrayOpeningRect(grayOpenIm.Heght, grayOpenIm.Width);
                             break;
                         case "灰度闭运算":
-                            GrayCloseIm graydilationwidth = (GrayCloseIm)L_item[j].item;
-                            this.outputTemp = outputTemp.GrayClosingRect(graydilationwidth.Heght, graydilationwidth.Width);
+                            GrayCloseIm grayCloseIm = (GrayCloseIm)L_item[j].item;
+                            this.outputTemp = outputTemp.GrayClosingRect(grayCloseIm.Heght, grayCloseIm.Width);
                             break;
                         case "亮度调整":
                             ScaleImage scaleImage = (ScaleImage)L_item[j].item;
@@ -664,8 +664,8 @@ namespace ZenviNo
                             break;
                         case "彩色转灰":
                             ColorTran Trans = (ColorTran)L_item[j].item;
-                            HImage col;
-                            HImage h_scaleG, h_imageG, h_imageB;
+                            HImage imageR;
+                            HImage imageB, channel2, channel3;
                             // The "RGB", "HSV", "hsi" and "yuv" modes need more than one channel.
                             // On a single-channel image they leave it unchanged, as does a channel
                             // name that matches no case.
@@ -676,66 +676,66 @@ namespace ZenviNo
                                 case "RGB":
                                     if (outputTemp.CountChannels() > 1)
                                     {
-                                        col = outputTemp.Decompose3(out HImage h_scaleR, out h_scaleG);
+                                        imageR = outputTemp.Decompose3(out HImage imageG, out imageB);
                                         switch (Trans.Colortrannum)
                                         {
                                             case "R":
-                                                this.outputTemp = col; break;
+                                                this.outputTemp = imageR; break;
                                             case "G":
-                                                this.outputTemp = h_scaleR; break;
+                                                this.outputTemp = imageG; break;
                                             case "B":
-                                                this.outputTemp = h_scaleG; break;
+                                                this.outputTemp = imageB; break;
                                         }
                                     }
                                     break;
                                 case "HSV":
                                     if (outputTemp.CountChannels() > 1)
                                     {
-                                        col = outputTemp.Decompose3(out HImage h_scaleR, out h_scaleG);
+                                        imageR = outputTemp.Decompose3(out HImage imageG, out imageB);
                                         // TransFromRgb takes the three decomposed planes and
                                         // returns the first component. The other two come back
                                         // through the out parameters.
-                                        HImage hsv = col.TransFromRgb(h_scaleR, h_scaleG, out h_imageG, out h_imageB, "hsv");
+                                        HImage hsv = imageR.TransFromRgb(imageG, imageB, out channel2, out channel3, "hsv");
                                         switch (Trans.Colortrannum)
                                         {
                                             case "H":
                                                 this.outputTemp = hsv; break;
                                             case "S":
-                                                this.outputTemp = h_imageG; break;
+                                                this.outputTemp = channel2; break;
                                             case "V":
-                                                this.outputTemp = h_imageB; break;
+                                                this.outputTemp = channel3; break;
                                         }
                                     }
                                     break;
                                 case "hsi":
                                     if (outputTemp.CountChannels() > 1)
                                     {
-                                        col = outputTemp.Decompose3(out HImage h_scaleR, out h_scaleG);
-                                        HImage hsi = col.TransFromRgb(h_scaleR, h_scaleG, out h_imageG, out h_imageB, "hsi");
+                                        imageR = outputTemp.Decompose3(out HImage imageG, out imageB);
+                                        HImage hsi = imageR.TransFromRgb(imageG, imageB, out channel2, out channel3, "hsi");
                                         switch (Trans.Colortrannum)
                                         {
                                             case "h":
                                                 this.outputTemp = hsi; break;
                                             case "s":
-                                                this.outputTemp = h_imageG; break;
+                                                this.outputTemp = channel2; break;
                                             case "i":
-                                                this.outputTemp = h_imageB; break;
+                                                this.outputTemp = channel3; break;
                                         }
                                     }
                                     break;
                                 case "yuv":
                                     if (outputTemp.CountChannels() > 1)
                                     {
-                                        col = outputTemp.Decompose3(out HImage h_scaleR, out h_scaleG);
-                                        HImage yuv = col.TransFromRgb(h_scaleR, h_scaleG, out h_imageG, out h_imageB, "yuv");
+                                        imageR = outputTemp.Decompose3(out HImage imageG, out imageB);
+                                        HImage yuv = imageR.TransFromRgb(imageG, imageB, out channel2, out channel3, "yuv");
                                         switch (Trans.Colortrannum)
                                         {
                                             case "y":
                                                 this.outputTemp = yuv; break;
                                             case "u":
-                                                this.outputTemp = h_imageG; break;
+                                                this.outputTemp = channel2; break;
                                             case "v":
-                                                this.outputTemp = h_imageB; break;
+                                                this.outputTemp = channel3; break;
                                         }
                                     }
                                     break;
@@ -765,12 +765,12 @@ namespace ZenviNo
                             this.outputTemp = outputTemp.RotateImage(rotate1.Phi, rotate1.Interpolation);
                             break;
                         case "Sobel":
-                            Sobelt label = (Sobelt)L_item[j].item;
-                            outputTemp = this.outputTemp.SobelAmp(label.FilterType, label.Size);
+                            Sobelt sobelt = (Sobelt)L_item[j].item;
+                            outputTemp = this.outputTemp.SobelAmp(sobelt.FilterType, sobelt.Size);
                             break;
                         case "Laplace":
-                            Laplace closeimJ = (Laplace)L_item[j].item;
-                            outputTemp = this.outputTemp.Laplace(closeimJ.FilterType, closeimJ.Size, closeimJ.Mask);
+                            Laplace laplace = (Laplace)L_item[j].item;
+                            outputTemp = this.outputTemp.Laplace(laplace.FilterType, laplace.Size, laplace.Mask);
                             break;
                         case "修改图像尺寸":
                             Changeforma changeforma = (Changeforma)L_item[j].item;
@@ -784,22 +784,22 @@ namespace ZenviNo
                             string PixelType = (string)outputTemp.GetImageType();
                             if (PixelType != "byte")
                             {
-                                Deeptogray deeptogray2 = (Deeptogray)L_item[j].item;
-                                if (hObjectiamge == null) hObjectiamge = new HObject();
+                                Deeptogray deeptogray = (Deeptogray)L_item[j].item;
+                                if (hObjectImage == null) hObjectImage = new HObject();
                                 // Maps lowdate..hightdate onto 0..255 and clips, and only then
                                 // converts to byte. Converting without this would lose values
                                 // outside 0..255 instead of scaling them.
-                                scale_image_range(outputTemp, out hObjectiamge, deeptogray2.lowdate, deeptogray2.hightdate);
-                                HOperatorSet.ConvertImageType(hObjectiamge, out hObjectiamge, "byte");
-                                outputTemp = new HImage(hObjectiamge);
+                                scale_image_range(outputTemp, out hObjectImage, deeptogray.lowdate, deeptogray.hightdate);
+                                HOperatorSet.ConvertImageType(hObjectImage, out hObjectImage, "byte");
+                                outputTemp = new HImage(hObjectImage);
                             }
                             break;
                         case "深度转彩色":
                             string PixelType1 = (string)outputTemp.GetImageType();
                             if (PixelType1 != "byte")
                             {
-                                DeeptoRGB deeptogray1 = (DeeptoRGB)L_item[j].item;
-                                outputTemp = DeepValueImage(outputTemp, deeptogray1.lowdate, deeptogray1.hightdate);
+                                DeeptoRGB deeptoRGB = (DeeptoRGB)L_item[j].item;
+                                outputTemp = DeepValueImage(outputTemp, deeptoRGB.lowdate, deeptoRGB.hightdate);
                             }
                             break;
                         case "深度图标定":
@@ -1025,7 +1025,7 @@ namespace ZenviNo
             h_imageR = new HImage();
             h_imageG = new HImage();
             h_imageB = new HImage();
-            hObjectiamge = new HObject();
+            hObjectImage = new HObject();
             inputImage = new HImage();
             outputTemp = new HImage();
             outputHImageEX = new HImageEX();
