@@ -67,7 +67,7 @@ namespace Garretor.Avision
 
         public abstract bool ExeModule();
 
-        public void DelectOutput()
+        public void DeleteOutput()
         {
             D_outPut.Clear();
         }
@@ -81,7 +81,7 @@ namespace Garretor.Avision
         /// The job that holds this step. While the step is still being created, that is the job
         /// selected in the job tree.
         /// </summary>
-        public Cthread GetJoeName()
+        public Cthread GetJob()
         {
             return Cthread.L_job.FirstOrDefault(job => job.L_tool.Contains(this))
                 ?? Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text);
@@ -110,7 +110,7 @@ namespace Garretor.Avision
         {
             try
             {
-                DelectOutput();
+                DeleteOutput();
                 AddOutPutParam("图像", DataType.HImage.ToString(), new HImage(fileName));
                 return true;
             }
@@ -140,7 +140,7 @@ namespace Garretor.Avision
         /// <summary>
         /// The link of the first image output of the steps, or null.
         /// </summary>
-        public string GetoneImage()
+        public string GetOneImage()
         {
             foreach (ToolBase tool in L_tool)
                 foreach (var output in tool.D_outPut)
@@ -152,7 +152,7 @@ namespace Garretor.Avision
         /// <summary>
         /// The value published under the link "step name.output name", whatever its type, or null.
         /// </summary>
-        public object GeOutPutParamByName(string link, DataType dataType)
+        public object GetOutPutParamByName(string link, DataType dataType)
         {
             int dot = link.IndexOf('.');
             ToolBase tool = L_tool.FirstOrDefault(t => t.toolName == link.Substring(0, dot));

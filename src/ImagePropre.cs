@@ -118,7 +118,7 @@ namespace ZenviNo
             UI_ImagePropre.Instance.regions = L_regions;
             // The link defaults to an image that the selected job offers, so a new step has an
             // input before the user picks one.
-            Linkstring = Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).GetoneImage();
+            Linkstring = Cthread.FindJobByName(UI_Tool.M_instance.jobView.SelectedNode.Text).GetOneImage();
             UI_ImagePropre.Instance.linkControls1.Text = Linkstring;
             GetImage();
         }
@@ -169,7 +169,7 @@ namespace ZenviNo
             {
                 if (job == null)
                 {
-                    job = GetJoeName();
+                    job = GetJob();
                 }
                 if (Linkstring != null)
                 {
@@ -177,7 +177,7 @@ namespace ZenviNo
                     DataType dataType = UI_ImagePropre.Instance.linkControls1.DataType;
                     // The data type comes from the link control. A link that resolves to something
                     // other than an image makes the cast throw, which lands in the catch.
-                    this.linkedOutput = job.GeOutPutParamByName(Linkstring, dataType);
+                    this.linkedOutput = job.GetOutPutParamByName(Linkstring, dataType);
                     this.inputImage = (HImage)linkedOutput;
 
                 }
@@ -538,7 +538,7 @@ namespace ZenviNo
         {
             try
             {
-                base.DelectOutput();
+                base.DeleteOutput();
 
                 if (UI_ImagePropre.Instance == null)
                 {

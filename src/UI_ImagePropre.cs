@@ -167,7 +167,7 @@ namespace ZenviNo
         {
             tool = step;
             regions = step.L_regions;
-            linkControls1.Fill(step.GetJoeName(), step);
+            linkControls1.Fill(step.GetJob(), step);
             linkControls1.Text = step.Linkstring;
             Show();
             hWindow_Final1.viewWindow.displayROI(regions);

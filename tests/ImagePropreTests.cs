@@ -191,7 +191,7 @@ public class ImagePropreTests
         Assert.EndsWith(step.toolName + " 运行成功", UI_Out.M_instance.Lines.Last(line => line != ""));
 
         step.D_outPut.Clear();
-        step.GetJoeName().Run();
+        step.GetJob().Run();
         Assert.Equal(205, Px(Result(step), 5, 5));
     }
 
@@ -227,7 +227,7 @@ public class ImagePropreTests
         rect.Row1 = rect.Column1 = 0; rect.Row2 = 3; rect.Column2 = 4;
         Editor.cCheckBox1.Checked = true;
         string file = Path.Combine(app.Dir, "job.job");
-        app.Main.SaveJob(step.GetJoeName(), file);
+        app.Main.SaveJob(step.GetJob(), file);
 
         Cthread job = app.Main.OpenJob(file);
         Assert.NotEqual("流程1", job.jobName);
@@ -351,7 +351,7 @@ public class ImagePropreTests
         Assert.False(step.ExeModule());
         Assert.EndsWith("无图像输入", UI_Out.M_instance.Lines.Last(line => line != ""));
 
-        ToolBase source = step.GetJoeName().L_tool[0];
+        ToolBase source = step.GetJob().L_tool[0];
         source.AddOutPutParam("坏图像", DataType.HImage.ToString(), new HImage());
         step.Linkstring = "图像源.坏图像";
         Assert.False(step.ExeModule());
