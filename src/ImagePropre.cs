@@ -81,8 +81,6 @@ namespace ZenviNo
         internal bool CheckRoi = false;
         [NonSerialized]
         private object linkedOutput = new object();
-        [NonSerialized]
-        private object sender1 = new object();
 
         /// <summary>
         /// 搜索区域类型
@@ -270,7 +268,7 @@ namespace ZenviNo
             }
             catch (Exception ex)
             {
-                Garretor.Avision.Log.SaveError(ex);
+                Log.SaveError(ex);
             }
         }
 
@@ -285,7 +283,7 @@ namespace ZenviNo
                 for (int j = 0; j < L_item.Count; j++)
                 {
                     int count = UI_ImagePropre.Instance.dataGridView1.Rows.Add();
-                    ((DataGridViewCheckBoxCell)UI_ImagePropre.Instance.dataGridView1.Rows[count].Cells[0]).Value = (L_item[j].enable);
+                    UI_ImagePropre.Instance.dataGridView1.Rows[count].Cells[0].Value = (L_item[j].enable);
                     UI_ImagePropre.Instance.dataGridView1.Rows[count].Cells[1].Value = (L_item[j].type);
                     UI_ImagePropre.Instance.dataGridView1.Rows[count].Cells[2].Value = (L_item[j].itemName);
                 }
@@ -331,8 +329,6 @@ namespace ZenviNo
         private void scale_image_range(HObject ho_Image, out HObject ho_ImageScaled, HTuple hv_Min, HTuple hv_Max)
         {
             // Local iconic variables 
-            HObject[] ExternalObjects = new HObject[20];
-
             HObject ho_SingleChannel = null, ho_ImageMapped = null;
             HObject ho_LowerRegion = null, ho_UpperRegion = null;
             HObject ho_NewChannel = null;
@@ -863,7 +859,7 @@ namespace ZenviNo
                 if (h_imageG == null) h_imageG = new HImage();
                 if (h_imageB == null) h_imageB = new HImage();
                 hRegion = Himage.GetDomain();
-                double H_Min = 0, H_Max = 0, H_Range = 0, H_Value = 0, H_value = 0;
+                double H_Min = 0, H_Max = 0, H_Range = 0;
                 // The measured min and max are overwritten on the next lines. The range always
                 // comes from the parameters.
                 Himage.MinMaxGray(hRegion, 0, out H_Min, out H_Max, out H_Range);
@@ -1017,7 +1013,7 @@ namespace ZenviNo
         /// would otherwise be null after loading a saved job.
         /// </summary>
         [OnDeserialized]
-        internal void OnDeSerializingMethod(StreamingContext context)
+        internal void OnDeserializedMethod(StreamingContext context)
         {
             hRegion = new HRegion();
             h_region = new HRegion();
